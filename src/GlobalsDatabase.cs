@@ -26,7 +26,8 @@ namespace iFruitJailbreak {
 	/// no script changes are required.
 	/// </summary>
 	internal sealed class GlobalsDatabase {
-		private const String RepoRawUrl  = "https://downloads.example/ifruitjailbreak/main/ifruit_globals.ini";
+		// IFRUIT_GLOBALS_URL points the download elsewhere, e.g. at a local copy (file:// works too).
+		private static String RepoRawUrl => Environment.GetEnvironmentVariable("IFRUIT_GLOBALS_URL") ?? "https://downloads.example/ifruitjailbreak/main/ifruit_globals.ini";
 		private const String CacheFileName = "ifruit_globals";
 		private const Int32 CacheSchema  = 2;                  // bump when the on-disk cache format changes
 
