@@ -19,6 +19,7 @@ namespace iFruitJailbreak.Tests {
         internal const ulong GetOnlineVersion = 0xFCA9373EF340AC0A;
         internal const ulong PlaySoundFrontend = 0x67C540AA08E4A6F5;
         internal static readonly string Cache = Path.Combine(AppContext.BaseDirectory, "ifruit_globals");
+        private static readonly string RepositoryIni = FindRepositoryIni();
 
         protected GameTest() => PlayGame();
 
@@ -29,10 +30,14 @@ namespace iFruitJailbreak.Tests {
             appContacts.SweepStalePoolSlots();
         }
 
-        private static void PlayGame() {
+        private static string FindRepositoryIni() {
             string repository = AppContext.BaseDirectory;
             while (!File.Exists(Path.Combine(repository, "ifruit_globals.ini"))) repository = Path.GetDirectoryName(repository);
-            Serve(Path.Combine(repository, "ifruit_globals.ini"));
+            return Path.Combine(repository, "ifruit_globals.ini");
+        }
+
+        private static void PlayGame() {
+            Serve(RepositoryIni);
             File.Delete(Cache);
             Function.Results.Clear();
             Function.Results[(Hash)GetOnlineVersion] = "1.70";
