@@ -4,7 +4,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using GTA;
 using GTA.Native;
-using iFruitJailbreak;
 using Xunit;
 
 // appContacts and the stand-in are static: one test at a time.
