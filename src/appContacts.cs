@@ -291,7 +291,7 @@ namespace iFruitJailbreak {
                 else if (!IsLiveContact(slot)) {
                     // Non-live slots are wiped only if they still hold a name or sort key; empty
                     // ones are left as they are.
-                    if (!string.IsNullOrEmpty(ReadLabel(slot)) || ReadSortKey(slot) != 0)
+                    if (!string.IsNullOrEmpty(ReadName(slot)) || ReadSortKey(slot) != 0)
                         ClearSlot(slot);
                 }
             }
@@ -301,7 +301,7 @@ namespace iFruitJailbreak {
         #region Internal Logic
         // A slot holds a live contact when it has a name and is listed for at least one owner.
         private static bool IsLiveContact(int slot) {
-            if (string.IsNullOrEmpty(ReadLabel(slot))) return false;
+            if (string.IsNullOrEmpty(ReadName(slot))) return false;
             // Only the first presence field is checked; the second field written by
             // SetPresenceForOwner is not read.
             for (int o = 0; o < 5; o++) {
@@ -311,7 +311,7 @@ namespace iFruitJailbreak {
         }
 
         private static int  ReadPresence(int slot, int owner) => GlobalVariable.Get(GtaMemory.CharSheetField(slot, 12) + 1 + owner).Read<int>();
-        private static string ReadLabel(int slot) {
+        private static string ReadName(int slot) {
             IntPtr p = GlobalVariable.Get(GtaMemory.CharSheetField(slot, 3)).MemoryAddress;
             if (p == IntPtr.Zero) return "";
             // At most 16 bytes are read, matching the width WriteIdentity uses for the name.
@@ -353,7 +353,7 @@ namespace iFruitJailbreak {
             if (scaleObj == 0) return;
             // If the handle is zero or the slot isn't ours, nothing is drawn but the call phase
             // still advances.
-            if (!_slotInfo.TryGetValue(slot, out ContactInfo whoisme)) return;
+            if (!_slotInfo.TryGetValue(slot, out ContactInfo info)) return;
 
             // Clear the previous call screen data
             Function.Call((Hash)0xF6E48914C7A8694E, scaleObj, "SET_DATA_SLOT_EMPTY"); // BEGIN_SCALEFORM_MOVIE_METHOD
@@ -365,12 +365,12 @@ namespace iFruitJailbreak {
             Function.Call((Hash)0xC3D0841A0CC546A6, 4);
             Function.Call((Hash)0xC3D0841A0CC546A6, 0);
             Function.Call((Hash)0xC3D0841A0CC546A6, 3);
-            PushScaleformLabel("CELL_2000", whoisme.CustomText);
-            PushScaleformLabel("CELL_2000", whoisme.IconTxd);
+            PushScaleformLabel("CELL_2000", info.CustomText);
+            PushScaleformLabel("CELL_2000", info.IconTxd);
             // With a single argument C# picks the one-parameter overload, so the status is pushed
             // as a bare label.
             PushScaleformLabel(statusGxtLabel);
-            PushScaleformLabel("CELL_2000", whoisme.CustomText);
+            PushScaleformLabel("CELL_2000", info.CustomText);
             Function.Call((Hash)0xC6796A8FFA375E53);
 
             // Show the view
@@ -418,10 +418,10 @@ namespace iFruitJailbreak {
         }
 
         private static string GetPhoneSoundSet() {
-            uint player = (uint)GTA.Game.Player.Character.Model.Hash;
-            if (player == 0x0D7114C9) return "Phone_SoundSet_Michael";
-            if (player == 0x9B22DBAF) return "Phone_SoundSet_Franklin";
-            if (player == 0x9B810FA2) return "Phone_SoundSet_Trevor";
+            uint model = (uint)GTA.Game.Player.Character.Model.Hash;
+            if (model == 0x0D7114C9) return "Phone_SoundSet_Michael";
+            if (model == 0x9B22DBAF) return "Phone_SoundSet_Franklin";
+            if (model == 0x9B810FA2) return "Phone_SoundSet_Trevor";
             // Any other player model falls back to the default sound set.
             return "Phone_SoundSet_Default";
         }
