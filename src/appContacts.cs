@@ -418,7 +418,7 @@ namespace iFruitJailbreak {
         }
 
         private static string GetPhoneSoundSet() {
-            uint model = (uint)GTA.Game.Player.Character.Model.Hash;
+            uint model = (uint)Game.Player.Character.Model.Hash;
             if (model == 0x0D7114C9) return "Phone_SoundSet_Michael";
             if (model == 0x9B22DBAF) return "Phone_SoundSet_Franklin";
             if (model == 0x9B810FA2) return "Phone_SoundSet_Trevor";
