@@ -336,7 +336,7 @@ namespace iFruitJailbreak {
         private static bool IsOrphanedClaim(int slot) => HasClaimMarker(slot) && !_slotInfo.ContainsKey(slot);
         #endregion
 
-        #region Transient Phases From Above
+        #region Call Screen and Ring
         private static void Connect() {
             StopRingSound();
             DrawCallScreen(_activeSlot, "CELL_219");
@@ -452,7 +452,7 @@ namespace iFruitJailbreak {
         }
         #endregion
 
-        #region Reserved Variables
+        #region Fields
         /// <summary>
         /// Written into field 2 of slots this library fills; see IsOrphanedClaim.
         /// </summary>
@@ -481,6 +481,6 @@ namespace iFruitJailbreak {
         public static int DefaultSortKey     = 4900;
 
         private enum CallPhase { Idle, Dialing, Connected }
-        #endregion Reserved Variables
+        #endregion Fields
     }
 }
