@@ -106,7 +106,7 @@ namespace iFruitJailbreak {
         /// </summary>
         public static void Update() {
             int phoneState = GlobalVariable.Get(GtaMemory.PhoneStateGlobal).Read<int>();
-            int scriptedInvolved = GlobalVariable.Get(GtaMemory.ContactInvolvedInCallGlobal).Read<int>();
+            int involvedSlot = GlobalVariable.Get(GtaMemory.ContactInvolvedInCallGlobal).Read<int>();
 
             // The tracking dictionary starts empty each session, so every marked slot found here
             // is left over from an earlier session and is wiped once.
@@ -126,15 +126,15 @@ namespace iFruitJailbreak {
                     // A call is taken over only when the phone reports 10 and the contact involved
                     // is one of ours; rewriting the state to 9 is what this class then treats as
                     // the call in progress.
-                    if (phoneState == 10 && _slotInfo.ContainsKey(scriptedInvolved)) {
+                    if (phoneState == 10 && _slotInfo.ContainsKey(involvedSlot)) {
                         GlobalVariable.Get(GtaMemory.PhoneStateGlobal).Write(9);
-                        _activeSlot = scriptedInvolved;
+                        _activeSlot = involvedSlot;
                         _phase = CallPhase.Dialing;
                         // Example: with DialingTimeMs 4000 the call connects 4 s later; values
                         // below 500 still wait 500 ms.
                         _connectAtGameTime = Game.GameTime + Math.Max(DialingTimeMs, 500);
                         StartRingSound();
-                        DrawCallScreen(scriptedInvolved, "CELL_211");
+                        DrawCallScreen(involvedSlot, "CELL_211");
                     }
                     break;
 
